@@ -146,8 +146,8 @@ static void poll_port(port_t *p)
         }
         else if (strcmp(line, "DISCONNECT") == 0)
             p->disconnected = p->event[DISCONNECT] = 1;
+        pthread_cond_broadcast(&cv);
     }
-    pthread_cond_broadcast(&cv);
 }
 
 /* The module's thread: delivers each open port's queue and reads what is appended to its file. */

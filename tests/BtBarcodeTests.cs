@@ -147,11 +147,12 @@ namespace BI300SdkDllCS.Tests
             Assert.Equal(7, nSize);
         }
 
-        [Fact]
-        public void Settings_SetAndReadBack_ThenSetDefaultRestores()
+        /// <summary>
+        /// Scan mode, time-out, buzzer volume, sleep mode time, connect and disconnect beep delays
+        /// and one symbology option, as read back.
+        /// </summary>
+        int[] Settings(int h)
         {
-            Port(1);
-            int h = Open(1, m_decode);
             int a = 0, b = 0, c = 0, d = 0, e = 0, f = 0, g = 0;
             m_barcode.GetScanMode(h, ref a, ref b);
             m_barcode.GetBuzzerVolume(h, ref c);
@@ -159,7 +160,15 @@ namespace BI300SdkDllCS.Tests
             m_barcode.GetConnectBeepDelayTime(h, ref e);
             m_barcode.GetDisconnectBeepDelayTime(h, ref f);
             m_barcode.GetSymbologyOption(h, 2, 1, ref g);
-            int[] defaults = { a, b, c, d, e, f, g };
+            return new[] { a, b, c, d, e, f, g };
+        }
+
+        [Fact]
+        public void Settings_SetAndReadBack_ThenSetDefaultRestores()
+        {
+            Port(1);
+            int h = Open(1, m_decode);
+            int[] defaults = Settings(h);
 
             Assert.Equal(BtBarcode.SUCCESS, m_barcode.SetScanMode(h, 1, 20));
             Assert.Equal(BtBarcode.SUCCESS, m_barcode.SetBuzzerVolume(h, 3));
@@ -168,13 +177,7 @@ namespace BI300SdkDllCS.Tests
             Assert.Equal(BtBarcode.SUCCESS, m_barcode.SetDisconnectBeepDelayTime(h, 6));
             Assert.Equal(BtBarcode.SUCCESS, m_barcode.SetSymbologyOption(h, 2, 1, 1));
             Assert.Equal(BtBarcode.INVALID_SYMBOL, m_barcode.SetSymbologyOption(h, 99, 1, 1));
-            m_barcode.GetScanMode(h, ref a, ref b);
-            m_barcode.GetBuzzerVolume(h, ref c);
-            m_barcode.GetSleepModeTime(h, ref d);
-            m_barcode.GetConnectBeepDelayTime(h, ref e);
-            m_barcode.GetDisconnectBeepDelayTime(h, ref f);
-            m_barcode.GetSymbologyOption(h, 2, 1, ref g);
-            Assert.Equal(new[] { 1, 20, 3, 15, 4, 6, 1 }, new[] { a, b, c, d, e, f, g });
+            Assert.Equal(new[] { 1, 20, 3, 15, 4, 6, 1 }, Settings(h));
 
             int nSize = 2;
             Byte[] Bytes = new Byte[16];
@@ -196,13 +199,7 @@ namespace BI300SdkDllCS.Tests
             Assert.Equal("1A-0C-0D-09-1E", BitConverter.ToString(Time, 0, 5));
 
             Assert.Equal(BtBarcode.SUCCESS, m_barcode.SetDefault(h));
-            m_barcode.GetScanMode(h, ref a, ref b);
-            m_barcode.GetBuzzerVolume(h, ref c);
-            m_barcode.GetSleepModeTime(h, ref d);
-            m_barcode.GetConnectBeepDelayTime(h, ref e);
-            m_barcode.GetDisconnectBeepDelayTime(h, ref f);
-            m_barcode.GetSymbologyOption(h, 2, 1, ref g);
-            Assert.Equal(defaults, new[] { a, b, c, d, e, f, g });
+            Assert.Equal(defaults, Settings(h));
             m_barcode.GetPrefix(h, Bytes, ref nSize);
             Assert.Equal(0, nSize);
         }
