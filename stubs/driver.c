@@ -67,7 +67,7 @@ typedef struct {
     unsigned char scan_time[6];
     char scan[MAX_DATA + 1];
     record store[MAX_STORE];
-    int nstore, collected, ncollected, total, present;
+    int nstore, collected, total, present;   /* total: the records collected */
     int acline, battery;
     time_t skew;                /* the scanner's clock less the host's */
     settings s;
@@ -320,7 +320,7 @@ int BBBtBarcodePrepareCollecting(int h, int *CollectingNum, void *CollectNotifun
     int open = p->open;
     p->callback[COLLECT] = CollectNotifunc;
     p->collected = 1;
-    p->ncollected = p->total = p->nstore;
+    p->total = p->nstore;
     for (int i = 1; i <= p->total + 1 && p->open == open; i++) {
         struct timespec t = deadline(1000);
         while (p->open == open && !(waiters[h][COLLECT] && !p->event[COLLECT]) && pthread_cond_timedwait(&cv, &mu, &t) != ETIMEDOUT)
@@ -331,7 +331,7 @@ int BBBtBarcodePrepareCollecting(int h, int *CollectingNum, void *CollectNotifun
             pthread_cond_broadcast(&cv);
         }
     }
-    *CollectingNum = p->ncollected;
+    *CollectingNum = p->total;
     return leave(p->open == open ? SUCCESS : INVALID_BIHANDLE);
 }
 
@@ -348,7 +348,7 @@ int BBBtBarcodeCollectingOnce(int h, int nIndex, int *Symbology, unsigned char *
     ENTER(h);
     if (!p->collected)
         return leave(NO_RUN_COLLECTING);
-    RANGE(nIndex, 0, p->ncollected - 1);
+    RANGE(nIndex, 0, p->total - 1);
     *Symbology = p->store[nIndex].sym;
     memcpy(Time, p->store[nIndex].time, 6);
     strcpy(DecodeData, p->store[nIndex].data);
