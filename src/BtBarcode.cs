@@ -174,8 +174,11 @@ namespace BI300SdkDllCS
             // keep them referenced while the driver can call them.
             int nBtBarcodeHandle = _BBBtBarcodeInitialize(nComPort, ref ErrorCode, Closefunc, Decodefunc);
 
-            // The workers start even when the returned handle signals failure; check ErrorCode and
-            // the handle before relying on callbacks.
+            // The workers start only when the driver opened the port, so a failed Initialize
+            // leaves none running on its invalid handle and the next one starts them.
+            if (ErrorCode != SUCCESS)
+                return nBtBarcodeHandle;
+
             if (m_bThreadIsRunning == false)
             {
                 m_threadHandler = new BarcodeThread(nBtBarcodeHandle, Decodefunc);

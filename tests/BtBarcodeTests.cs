@@ -72,15 +72,16 @@ namespace BI300SdkDllCS.Tests
         [Fact]
         public void Initialize_DeliversEachScanToDecodeDelegate()
         {
+            // A failed Initialize first: it must leave no workers that keep the next one from starting its own.
+            int nErrorCode = 0;
+            m_barcode.Initialize(9, ref nErrorCode, m_disconnect, m_decode);
+            Assert.Equal(BtBarcode.PORT_NOT_FOUND, nErrorCode);
+
             Port(1, "SCAN 4006381333931", "SCAN ABC 12");
             Open(1, m_decode);
             string year = (DateTime.UtcNow.Year - 2000).ToString("X2");
             Assert.Equal("4006381333931/13/00-00-" + year, Next(m_scans));
             Assert.Equal("ABC 12/6/00-00-" + year, Next(m_scans));
-
-            int nErrorCode = 0;
-            m_barcode.Initialize(9, ref nErrorCode, m_disconnect, m_decode);
-            Assert.Equal(BtBarcode.PORT_NOT_FOUND, nErrorCode);
         }
 
         [Fact]
