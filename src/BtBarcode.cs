@@ -117,6 +117,9 @@ namespace BI300SdkDllCS
         System.Threading.Thread m_thread3;
         bool m_bThreadIsRunning3;
 
+        // Held while the decode and disconnect workers are started or stopped.
+        object m_lock = new object();
+
         public BtBarcode()
         {
             m_bThreadIsRunning = false;
@@ -135,22 +138,26 @@ namespace BI300SdkDllCS
         /// </summary>
         public void TerminateThread()
         {
-            if (m_bThreadIsRunning)
+            // Under the lock, so a concurrent Initialize starts its new workers only once Kill and
+            // Abort have reached the old ones.
+            lock (m_lock)
             {
-                // Flag cleared before Kill so a concurrent Initialize can start a new worker, and
-                // Kill wakes the native wait before Abort.
-                m_bThreadIsRunning = false;
-                m_threadHandler.Kill();
-                // Thread.Abort is only available on .NET Framework; Kill has already asked the
-                // loop to exit.
-                m_thread.Abort();
-            }
+                if (m_bThreadIsRunning)
+                {
+                    // Kill wakes the native wait before Abort.
+                    m_bThreadIsRunning = false;
+                    m_threadHandler.Kill();
+                    // Thread.Abort is only available on .NET Framework; Kill has already asked the
+                    // loop to exit.
+                    m_thread.Abort();
+                }
 
-            if (m_bThreadIsRunning2)
-            {
-                m_bThreadIsRunning2 = false;
-                m_threadHandler2.Kill();
-                m_thread2.Abort();
+                if (m_bThreadIsRunning2)
+                {
+                    m_bThreadIsRunning2 = false;
+                    m_threadHandler2.Kill();
+                    m_thread2.Abort();
+                }
             }
         }
 
@@ -179,22 +186,25 @@ namespace BI300SdkDllCS
             if (ErrorCode != SUCCESS)
                 return nBtBarcodeHandle;
 
-            if (m_bThreadIsRunning == false)
+            lock (m_lock)
             {
-                m_threadHandler = new BarcodeThread(nBtBarcodeHandle, Decodefunc);
-                System.Threading.Thread th = new System.Threading.Thread(m_threadHandler.ThreadProc);
-                m_thread = th;
-                m_bThreadIsRunning = true;
-                th.Start();
-            }
+                if (m_bThreadIsRunning == false)
+                {
+                    m_threadHandler = new BarcodeThread(nBtBarcodeHandle, Decodefunc);
+                    System.Threading.Thread th = new System.Threading.Thread(m_threadHandler.ThreadProc);
+                    m_thread = th;
+                    m_bThreadIsRunning = true;
+                    th.Start();
+                }
 
-            if (m_bThreadIsRunning2 == false)
-            {
-                m_threadHandler2 = new DisconnectThread(nBtBarcodeHandle, Closefunc);
-                System.Threading.Thread th = new System.Threading.Thread(m_threadHandler2.ThreadProc);
-                m_thread2 = th;
-                m_bThreadIsRunning2 = true;
-                th.Start();
+                if (m_bThreadIsRunning2 == false)
+                {
+                    m_threadHandler2 = new DisconnectThread(nBtBarcodeHandle, Closefunc);
+                    System.Threading.Thread th = new System.Threading.Thread(m_threadHandler2.ThreadProc);
+                    m_thread2 = th;
+                    m_bThreadIsRunning2 = true;
+                    th.Start();
+                }
             }
 
             return nBtBarcodeHandle;
