@@ -105,28 +105,28 @@ namespace BI300SdkDllCS
         /// Each worker object, its thread and a running flag form a set; the flag keeps a second
         /// Initialize or PrepareCollecting from starting a duplicate worker.
         /// </summary>
-        BarcodeThread m_threadHandler;
-        System.Threading.Thread m_thread;
-        bool m_bThreadIsRunning;
+        BarcodeThread m_barcodeThreadHandler;
+        System.Threading.Thread m_barcodeThread;
+        bool m_bBarcodeThreadIsRunning;
 
-        DisconnectThread m_threadHandler2;
-        System.Threading.Thread m_thread2;
-        bool m_bThreadIsRunning2;
+        DisconnectThread m_disconnectThreadHandler;
+        System.Threading.Thread m_disconnectThread;
+        bool m_bDisconnectThreadIsRunning;
 
-        CollectThread m_threadHandler3;
-        System.Threading.Thread m_thread3;
-        bool m_bThreadIsRunning3;
+        CollectThread m_collectThreadHandler;
+        System.Threading.Thread m_collectThread;
+        bool m_bCollectThreadIsRunning;
 
         // Held while the decode and disconnect workers are started or stopped.
         object m_lock = new object();
 
         public BtBarcode()
         {
-            m_bThreadIsRunning = false;
+            m_bBarcodeThreadIsRunning = false;
 
-            m_bThreadIsRunning2 = false;
+            m_bDisconnectThreadIsRunning = false;
 
-            m_bThreadIsRunning3 = false;
+            m_bCollectThreadIsRunning = false;
         }
         ~BtBarcode()
         {
@@ -142,32 +142,32 @@ namespace BI300SdkDllCS
             // Abort have reached the old ones.
             lock (m_lock)
             {
-                if (m_bThreadIsRunning)
+                if (m_bBarcodeThreadIsRunning)
                 {
                     // Kill wakes the native wait before Abort.
-                    m_bThreadIsRunning = false;
-                    m_threadHandler.Kill();
+                    m_bBarcodeThreadIsRunning = false;
+                    m_barcodeThreadHandler.Kill();
                     // Thread.Abort is only available on .NET Framework; Kill has already asked the
                     // loop to exit.
-                    m_thread.Abort();
+                    m_barcodeThread.Abort();
                 }
 
-                if (m_bThreadIsRunning2)
+                if (m_bDisconnectThreadIsRunning)
                 {
-                    m_bThreadIsRunning2 = false;
-                    m_threadHandler2.Kill();
-                    m_thread2.Abort();
+                    m_bDisconnectThreadIsRunning = false;
+                    m_disconnectThreadHandler.Kill();
+                    m_disconnectThread.Abort();
                 }
             }
         }
 
         public void TerminateThread2()
         {
-            if (m_bThreadIsRunning3)
+            if (m_bCollectThreadIsRunning)
             {
-                m_bThreadIsRunning3 = false;
-                m_threadHandler3.Kill();
-                m_thread3.Abort();
+                m_bCollectThreadIsRunning = false;
+                m_collectThreadHandler.Kill();
+                m_collectThread.Abort();
             }
         }
 
@@ -188,21 +188,21 @@ namespace BI300SdkDllCS
 
             lock (m_lock)
             {
-                if (m_bThreadIsRunning == false)
+                if (m_bBarcodeThreadIsRunning == false)
                 {
-                    m_threadHandler = new BarcodeThread(nBtBarcodeHandle, Decodefunc);
-                    System.Threading.Thread th = new System.Threading.Thread(m_threadHandler.ThreadProc);
-                    m_thread = th;
-                    m_bThreadIsRunning = true;
+                    m_barcodeThreadHandler = new BarcodeThread(nBtBarcodeHandle, Decodefunc);
+                    System.Threading.Thread th = new System.Threading.Thread(m_barcodeThreadHandler.ThreadProc);
+                    m_barcodeThread = th;
+                    m_bBarcodeThreadIsRunning = true;
                     th.Start();
                 }
 
-                if (m_bThreadIsRunning2 == false)
+                if (m_bDisconnectThreadIsRunning == false)
                 {
-                    m_threadHandler2 = new DisconnectThread(nBtBarcodeHandle, Closefunc);
-                    System.Threading.Thread th = new System.Threading.Thread(m_threadHandler2.ThreadProc);
-                    m_thread2 = th;
-                    m_bThreadIsRunning2 = true;
+                    m_disconnectThreadHandler = new DisconnectThread(nBtBarcodeHandle, Closefunc);
+                    System.Threading.Thread th = new System.Threading.Thread(m_disconnectThreadHandler.ThreadProc);
+                    m_disconnectThread = th;
+                    m_bDisconnectThreadIsRunning = true;
                     th.Start();
                 }
             }
@@ -230,12 +230,12 @@ namespace BI300SdkDllCS
         public int PrepareCollecting(int BtBarcodeHandle, ref int CollectingNum, CollectingNotifyCallbackFunc CollectNotifunc)
         {
             int nRet = 0;
-            if (m_bThreadIsRunning3 == false)
+            if (m_bCollectThreadIsRunning == false)
             {
-                m_threadHandler3 = new CollectThread(BtBarcodeHandle, CollectNotifunc);
-                System.Threading.Thread th = new System.Threading.Thread(m_threadHandler3.ThreadProc);
-                m_thread3 = th;
-                m_bThreadIsRunning3 = true;
+                m_collectThreadHandler = new CollectThread(BtBarcodeHandle, CollectNotifunc);
+                System.Threading.Thread th = new System.Threading.Thread(m_collectThreadHandler.ThreadProc);
+                m_collectThread = th;
+                m_bCollectThreadIsRunning = true;
                 // The worker starts before the native prepare call so a notification raised during
                 // it is not missed.
                 th.Start();
