@@ -191,19 +191,17 @@ namespace BI300SdkDllCS
                 if (m_bBarcodeThreadIsRunning == false)
                 {
                     m_barcodeThreadHandler = new BarcodeThread(nBtBarcodeHandle, Decodefunc);
-                    System.Threading.Thread th = new System.Threading.Thread(m_barcodeThreadHandler.ThreadProc);
-                    m_barcodeThread = th;
+                    m_barcodeThread = new System.Threading.Thread(m_barcodeThreadHandler.ThreadProc);
                     m_bBarcodeThreadIsRunning = true;
-                    th.Start();
+                    m_barcodeThread.Start();
                 }
 
                 if (m_bDisconnectThreadIsRunning == false)
                 {
                     m_disconnectThreadHandler = new DisconnectThread(nBtBarcodeHandle, Closefunc);
-                    System.Threading.Thread th = new System.Threading.Thread(m_disconnectThreadHandler.ThreadProc);
-                    m_disconnectThread = th;
+                    m_disconnectThread = new System.Threading.Thread(m_disconnectThreadHandler.ThreadProc);
                     m_bDisconnectThreadIsRunning = true;
-                    th.Start();
+                    m_disconnectThread.Start();
                 }
             }
 
@@ -233,12 +231,11 @@ namespace BI300SdkDllCS
             if (m_bCollectThreadIsRunning == false)
             {
                 m_collectThreadHandler = new CollectThread(BtBarcodeHandle, CollectNotifunc);
-                System.Threading.Thread th = new System.Threading.Thread(m_collectThreadHandler.ThreadProc);
-                m_collectThread = th;
+                m_collectThread = new System.Threading.Thread(m_collectThreadHandler.ThreadProc);
                 m_bCollectThreadIsRunning = true;
                 // The worker starts before the native prepare call so a notification raised during
                 // it is not missed.
-                th.Start();
+                m_collectThread.Start();
 
                 nRet = _BBBtBarcodePrepareCollecting(BtBarcodeHandle, ref CollectingNum, CollectNotifunc);
 
