@@ -64,7 +64,7 @@ namespace BI300SdkDllCS
                 if (m_bThisState == false)
                     return;
 
-                if (nRet == 0)
+                if (nRet == BtBarcode.SUCCESS)
                 {
                     // Fresh 1024-character buffer and 8-byte offset/time array per scan, so a
                     // callback keeping the array never sees it overwritten.
@@ -74,7 +74,7 @@ namespace BI300SdkDllCS
 
                     // On a failed read the scan is dropped and the loop waits again without
                     // calling back.
-                    if (_BBBtBarcodeGetDecodeData(m_nHandle, OffsetNTime, DecodeData, ref nSize) != 0)
+                    if (_BBBtBarcodeGetDecodeData(m_nHandle, OffsetNTime, DecodeData, ref nSize) != BtBarcode.SUCCESS)
                         continue;
 
                     m_callback(m_nHandle, OffsetNTime, DecodeData.ToString(), nSize);

@@ -69,11 +69,11 @@ namespace BI300SdkDllCS
                 if (m_bThisState == false)
                     return;
 
-                if (nRet == 0)
+                if (nRet == BtBarcode.SUCCESS)
                 {
                     // A failed read leaves the previous counts in the fields and skips the
                     // callback for this notification.
-                    if (_BBBtBarcodeGetCollectData(m_nHandle, ref m_nTotalCollectSize, ref m_nPresentCollectCnt) != 0)
+                    if (_BBBtBarcodeGetCollectData(m_nHandle, ref m_nTotalCollectSize, ref m_nPresentCollectCnt) != BtBarcode.SUCCESS)
                         continue;
 
                     m_callback(m_nTotalCollectSize, m_nPresentCollectCnt);

@@ -59,7 +59,7 @@ namespace BI300SdkDllCS
                 if (m_bThisState == false)
                     return;
 
-                if (nRet == 0)
+                if (nRet == BtBarcode.SUCCESS)
                 {
                     // Runs on this worker thread, not the thread that called Initialize, and the
                     // loop keeps waiting after it returns.
